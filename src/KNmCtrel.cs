@@ -45,9 +45,8 @@ namespace KNmCtrelBD
             // so Set_Appserver must have run at least once before any reconnect.
             Set_Appserver(g_valueA, g_valueB);
             // Replays the login with the payload saved by the last ProgramLogin call. A return of
-            // 1 is treated as a failed login and raised as a COM error with the service's text. A
-            // connection or timeout failure inside ProgramLogin returns 0, so it passes here
-            // without an error.
+            // 1 is treated as a failed login and raised as a COM error with the service's text,
+            // or with the exception's text after a connection or timeout failure.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new System.Runtime.InteropServices.COMException(g_Txterror);
@@ -56,9 +55,9 @@ namespace KNmCtrelBD
         #region Miembros de Midas.IAppServer
 
         /// <summary>
-        /// Retries once after a dropped connection or a timeout. If the retry throws, that
-        /// exception goes back to the caller unwrapped, because the handlers do not protect each
-        /// other.
+        /// Retries once after a dropped connection. If the retry throws, that exception goes back
+        /// to the caller unwrapped, because the handlers do not protect each other. A timeout
+        /// reconnects without a retry, as the server may already have applied the delta.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
@@ -87,15 +86,10 @@ namespace KNmCtrelBD
                 }
                 return valor;
             }
-            catch (System.TimeoutException)
+            catch (System.TimeoutException e)
             {
                 InicializaServer();
-                Object valor = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (valor == null)
-                {
-                    return DBNull.Value;
-                }
-                return valor;
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + Message);
             }
             catch (System.Exception e)
             {
@@ -310,7 +304,7 @@ namespace KNmCtrelBD
 
         /// <summary>
         /// Saves the endpoint values for later reconnects and replaces the channel. The channel it
-        /// replaces is not closed.
+        /// replaces is aborted once the new one is built.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
@@ -318,7 +312,12 @@ namespace KNmCtrelBD
             g_valueB = valueB;
             // ServiceWrapper is taken to build the client channel from these two values. Both are
             // passed through exactly as given.
+            IClientChannel anterior = (IClientChannel)com;
             com = new ServiceWrapper<IAppServerService>(valueA, valueB).Channel;
+            if (anterior != null)
+            {
+                anterior.Abort();
+            }
         }
 
         public int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError)
@@ -344,13 +343,13 @@ namespace KNmCtrelBD
             {
                 p_data_out = 0;
                 p_txtError = e.Message;
-                return 0;
+                return 1;
             }
             catch (System.TimeoutException e)
             {
                 p_data_out = 0;
                 p_txtError = e.Message;
-                return 0;
+                return 1;
             }
             catch (System.Exception e)
             {
@@ -552,14 +551,10 @@ namespace KNmCtrelBD
                 pDataOUT = pDataOUT_array;
                 return valor;
             }
-            catch (System.TimeoutException)
+            catch (System.TimeoutException e)
             {
                 InicializaServer();
-                Object[] pDataIN_array = (Object[])pDataIN;
-                object[] pDataOUT_array;
-                int valor = com.EjecutarSQL(pDataIN_array, out pDataOUT_array, out pStError);
-                pDataOUT = pDataOUT_array;
-                return valor;
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
             }
             catch (System.Exception e)
             {

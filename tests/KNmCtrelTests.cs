@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
 using System.Text;
@@ -67,6 +68,22 @@ namespace KNmCtrelBD.Tests
             string error;
             Assert.Equal(0, ctrl.EjecutarSQL(sql, out salida, out error));
             return (object[])salida;
+        }
+
+        /// <summary>
+        /// A statement that keeps the server busy for a while after it has changed the data.
+        /// </summary>
+        private const string Lento = "select count(*) from (with recursive c(x) as (select 1 union all select x + 1 from c where x < 10000000) select x from c)";
+
+        /// <summary>
+        /// Makes the client give up on the reply before the server has sent it. Used on a server of
+        /// its own: under Mono, a host whose reply finds the session aborted resets the next
+        /// connection it accepts.
+        /// </summary>
+        private static void PlazoCorto(KNmCtrel ctrl)
+        {
+            IContextChannel canal = (IContextChannel)typeof(KNmCtrel).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ctrl);
+            canal.OperationTimeout = TimeSpan.FromMilliseconds(300);
         }
 
         private static string Texto(object paquete)
@@ -165,6 +182,17 @@ namespace KNmCtrelBD.Tests
                 Assert.Equal(1, ctrl.EjecutarSQL(new object[] { "selec 1" }, out salida, out error));
                 Assert.Contains("syntax error", error);
             }
+            using (Servidor propio = new Servidor())
+            using (KNmCtrel ctrl = Conectar(propio))
+            {
+                Sql(ctrl, "create table una_vez (n integer)");
+                PlazoCorto(ctrl);
+                object salida;
+                string error;
+                COMException e = Assert.Throws<COMException>(() => ctrl.EjecutarSQL(new object[] { "insert into una_vez " + Lento }, out salida, out error));
+                Assert.Contains("El tiempo de inactividad ha sido superado", e.Message);
+                Assert.Equal(new object[] { 1L }, Sql(ctrl, "select count(*) from una_vez"));
+            }
         }
 
         [Fact]
@@ -204,6 +232,16 @@ namespace KNmCtrelBD.Tests
                 Assert.Equal(0, errores);
                 Assert.Equal(new object[] { 4L }, Sql(ctrl, "select n from cambios"));
             }
+            using (Servidor propio = new Servidor())
+            using (KNmCtrel ctrl = Conectar(propio))
+            {
+                int errores;
+                PlazoCorto(ctrl);
+                object delta = Encoding.UTF8.GetBytes("insert into cambios values (5)\n" + Lento);
+                COMException e = Assert.Throws<COMException>(() => ctrl.AS_ApplyUpdates("cambios", delta, 0, out errores, ref owner));
+                Assert.Contains("El tiempo de inactividad ha sido superado", e.Message);
+                Assert.Equal(new object[] { 1L }, Sql(ctrl, "select count(*) from cambios where n = 5"));
+            }
         }
 
         [Fact]
@@ -241,12 +279,16 @@ namespace KNmCtrelBD.Tests
                 object parametros = DBNull.Value;
                 Assert.Equal("7", Texto(ctrl.AS_GetRecords("p", -1, out filas, 0, "select 7", ref parametros, ref owner)));
 
+                // A timeout reconnects and logs in again, but does not repeat the statement.
                 propio.Reiniciar();
+                object salida;
+                string error;
+                COMException e = Assert.Throws<COMException>(() => ctrl.EjecutarSQL(new object[] { "select 8" }, out salida, out error));
+                Assert.Contains("El tiempo de inactividad ha sido superado", e.Message);
                 Assert.Equal(new object[] { 8L }, Sql(ctrl, "select 8"));
 
                 propio.Reiniciar();
-                object salida;
-                COMException e = Assert.Throws<COMException>(() => ctrl.Generic(new object[] { "x" }, out salida));
+                e = Assert.Throws<COMException>(() => ctrl.Generic(new object[] { "x" }, out salida));
                 Assert.Contains("El tiempo de inactividad ha sido superado", e.Message);
             }
         }
