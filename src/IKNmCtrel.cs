@@ -15,7 +15,7 @@ namespace KNmCtrelBD
         /// This must be called first on a new instance, because every other member uses the channel
         /// it creates.
         /// </summary>
-        void Set_Appserver(String valueA, String valueB);
+        void Set_Appserver(String servidor, String puerto);
         int ProgramLogin(Object p_data_in, out Object p_data_out,out String p_txtError);
         int Generic(Object pDataIN, out Object pDataOUT);
         DateTime BuscarFechaServidor();

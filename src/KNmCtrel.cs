@@ -24,8 +24,8 @@ namespace KNmCtrelBD
         private object g_data_out;
         private string g_Txterror;
 
-        private string g_valueA;
-        private string g_valueB;
+        private string g_servidor;
+        private string g_puerto;
 
         /// <summary>
         /// User-facing text sent in place of the exception text on timeouts and on some connection
@@ -43,7 +43,7 @@ namespace KNmCtrelBD
         {
             // Rebuilds the channel from the endpoint values saved by the last Set_Appserver call,
             // so Set_Appserver must have run at least once before any reconnect.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_puerto);
             // Replays the login with the payload saved by the last ProgramLogin call. A return of
             // 1 is treated as a failed login and raised as a COM error with the service's text,
             // or with the exception's text after a connection or timeout failure.
@@ -306,14 +306,14 @@ namespace KNmCtrelBD
         /// Saves the endpoint values for later reconnects and replaces the channel. The channel it
         /// replaces is aborted once the new one is built.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string servidor, string puerto)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_servidor = servidor;
+            g_puerto = puerto;
             // ServiceWrapper is taken to build the client channel from these two values. Both are
             // passed through exactly as given.
             IClientChannel anterior = (IClientChannel)com;
-            com = new ServiceWrapper<IAppServerService>(valueA, valueB).Channel;
+            com = new ServiceWrapper<IAppServerService>(servidor, puerto).Channel;
             if (anterior != null)
             {
                 anterior.Abort();

@@ -4,18 +4,18 @@ using System.ServiceModel;
 namespace KactusDiscovery
 {
     /// <summary>
-    /// Builds the client channel of the contract T to the app server valueA (host name) listening on
-    /// valueB (port), at net.tcp://valueA:valueB/T. The contract requires a session, which net.tcp
-    /// carries.
+    /// Builds the client channel of the contract T to the app server on the host servidor listening
+    /// on the port puerto, at net.tcp://servidor:puerto/T. The contract requires a session, which
+    /// net.tcp carries.
     /// </summary>
     public class ServiceWrapper<T>
     {
         public T Channel { get; private set; }
 
-        public ServiceWrapper(String valueA, String valueB)
+        public ServiceWrapper(String servidor, String puerto)
         {
             ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
-                new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name));
+                new EndpointAddress("net.tcp://" + servidor + ":" + puerto + "/" + typeof(T).Name));
             Channel = factory.CreateChannel();
         }
     }
