@@ -482,8 +482,7 @@ namespace KNmCtrelBD
                 // The cast runs inside the try, so a value that is not an array comes back as a
                 // COMException carrying the type name.
                 Object[] pDataIN_array = (Object[])pDataIN;
-                int valor = com.GenerarRMT(pDataIN_array);
-                return valor;
+                return com.GenerarRMT(pDataIN_array);
             }
             catch (System.ServiceModel.FaultException e)
             {
